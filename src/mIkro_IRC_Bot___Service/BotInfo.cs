@@ -12,6 +12,7 @@ namespace mIkro_IRC_Bot___Service
 		public object memObj;
 		public bool isConnected;
 		public bool needConnect;
+		public bool isEnabled;
 		public string dllFile;
 	}
 }

@@ -130,8 +130,8 @@ namespace mIkro_IRC_Bot___Service
 			{
 				try
 				{
-					string filePath = System.Environment.CommandLine;
-					string executePath = Path.GetDirectoryName(filePath.Substring(1, filePath.Length - 2));
+					string filePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+					string executePath = Path.GetDirectoryName(filePath);
 					string[] dirs;
 				
 					dirs  = Directory.GetDirectories(executePath);
@@ -143,10 +143,10 @@ namespace mIkro_IRC_Bot___Service
 						/// if sources are found
 						if(files.Length>0)
 						{
-							substruct += dir.Substring(dir.LastIndexOf("\\")) + "\r\n";
+							substruct += dir.Substring(dir.LastIndexOf(Path.DirectorySeparatorChar)) + "\r\n";
 							foreach(string filename in files)
 							{
-								substruct += filename.Substring(dir.LastIndexOf("\\")) + "\r\n";
+								substruct += filename.Substring(dir.LastIndexOf(Path.DirectorySeparatorChar)) + "\r\n";
 							}
 						}
 					}
@@ -180,15 +180,18 @@ namespace mIkro_IRC_Bot___Service
 				/// <parse command name>
 				else if(commandName.ToUpper() == "ENABLE")
 				{
+					bi.isEnabled = true;
 					return "OK\r\n";
 				}
 				else if(commandName.ToUpper() == "DISABLE")
 				{
+					bi.isEnabled = false;
 					return "OK\r\n";
 				}
 				else if(commandName.ToUpper() == "ISENABLED")
 				{
-					return "YES\r\n";
+					if(bi.isEnabled) return "YES\r\n";
+					else return "NO\r\n";
 				}
 				else if(commandName.ToUpper() == "LOAD")
 				{

@@ -33,8 +33,8 @@ namespace mIkro_IRC_Bot___Service
 		/// <method>
 		public void autoLoad()
 		{
-			string filePath = System.Environment.CommandLine;
-			string executePath = Path.GetDirectoryName(filePath.Substring(1, filePath.Length - 2));
+			string filePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+			string executePath = Path.GetDirectoryName(filePath);
 
 			/// <subdirectory of sources>
 			string[] dirs = Directory.GetDirectories(executePath);
@@ -65,8 +65,8 @@ namespace mIkro_IRC_Bot___Service
 		/// <method>
 		public void loadBotByDirName(string dirName)
 		{
-			string filePath = System.Environment.CommandLine;
-			string executePath = Path.GetDirectoryName(filePath.Substring(1,filePath.Length - 2));
+			string filePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+			string executePath = Path.GetDirectoryName(filePath);
 			
 			/// <subdirectory of sources>
 			string basePath = Path.GetFullPath(executePath);
@@ -99,10 +99,10 @@ namespace mIkro_IRC_Bot___Service
 		/// <method>
 		public void compileLibrary(string prgPath, string libPath, string[] csData, string[] csFiles)
 		{
-			String[] refer = {"System.dll", prgPath + "\\log4net.dll", prgPath + "\\IRC.dll", prgPath + "\\mIkro IRC Bot Library.dll"};
+			String[] refer = {"System.dll", Path.Combine(prgPath, "log4net.dll"), Path.Combine(prgPath, "IRC.dll"), "\"" + Path.Combine(prgPath, "mIkro IRC Bot Library.dll") + "\""};
 			System.Collections.Specialized.ListDictionary loptions = new System.Collections.Specialized.ListDictionary();
 			loptions.Add("target", "library");
-			string dllFileName = prgPath + "\\temp" + libPath.Substring(libPath.LastIndexOf("\\")) + ".dll";
+			string dllFileName = Path.Combine(prgPath, "temp") + libPath.Substring(libPath.LastIndexOf(Path.DirectorySeparatorChar)) + ".dll";
 			Microsoft.CSharp.CompilerError[] errores = Microsoft.CSharp.Compiler.Compile(csData, csFiles, dllFileName, refer, loptions);
 
 			/// <was the compilation successfull?>
@@ -166,13 +166,14 @@ namespace mIkro_IRC_Bot___Service
 						/// <set bot info>
 						BotInfo botInfo = new BotInfo();
 						
-						botInfo.name = dllFile.Substring(dllFile.LastIndexOf("\\") + 1);
+						botInfo.name = dllFile.Substring(dllFile.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 						botInfo.name = botInfo.name.Substring(0, botInfo.name.IndexOf("."));
 						botInfo.ircConn = botIrcConn;
 						botInfo.assembly = assembly;
 						botInfo.memObj = botInst;
 						botInfo.isConnected = false;
 						botInfo.needConnect = true;
+						botInfo.isEnabled = true;
 						botInfo.dllFile = dllFile;
 						botsInfo.Add(botInfo);
 					}
@@ -248,14 +249,14 @@ namespace mIkro_IRC_Bot___Service
 		public void refreshBotList()
 		{
 			/// <Get Sources Dir>
-			string filePath = System.Environment.CommandLine;
-			string executePath = Path.GetDirectoryName(filePath.Substring(1,filePath.Length - 2));
+			string filePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+			string executePath = Path.GetDirectoryName(filePath);
 			string[] dirs;
 	
 			dirs  = Directory.GetDirectories(executePath);
 			foreach(string dir in dirs)
 			{
-				string subdir = dir.Substring(dir.LastIndexOf("\\")+1);
+				string subdir = dir.Substring(dir.LastIndexOf(Path.DirectorySeparatorChar)+1);
 				BotInfo bi = getBotFromName(subdir);
 				/// <need compilation?>
 				if(bi == null)

@@ -109,7 +109,7 @@ namespace mIkro_IRC_Bot___Service
 		private void mainThread()
 		{
 			log4net.Config.BasicConfigurator.Configure();
-			log4net.Category.DefaultHierarchy.DisableDebug();
+			log4net.LogManager.GetRepository().Threshold = log4net.Core.Level.Info;
 
 			try
 			{
