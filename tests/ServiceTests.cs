@@ -137,6 +137,8 @@ public class ServiceTests : IClassFixture<ServiceFixture>, IDisposable
 	public void B_ControlProtocolSteersTheBots()
 	{
 		Assert.Equal("mIkro IRC Bot Control Protocol v1.0\r\n", Read("\r\n"));
+		TcpListener port = (TcpListener)typeof(CtrlProto).GetField("tcp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service.ctrl);
+		Assert.Equal(IPAddress.Loopback, ((IPEndPoint)port.LocalEndpoint).Address);
 		ServiceFixture.WaitFor(() => Ask("ISCONNECTED:FirstBot") == "YES\r\n");
 		lock (service.ircLines) service.ircLines.Clear();
 		Assert.Equal("OK\r\n", Ask("DISCONNECT:FirstBot"));

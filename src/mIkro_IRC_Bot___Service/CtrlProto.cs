@@ -21,7 +21,7 @@ namespace mIkro_IRC_Bot___Service
 		#region constructor
 		public CtrlProto(csLoader _csBots)
 		{
-			this.tcp = new TcpListener(9001);
+			this.tcp = new TcpListener(System.Net.IPAddress.Loopback, 9001);
 			this.csBots = _csBots;
 		}
 		#endregion
@@ -50,10 +50,11 @@ namespace mIkro_IRC_Bot___Service
 			/// thread loop
 			for(;;)
 			{
+				Socket s = null;
 				try
 				{
 					/// wait for connection
-					Socket s = this.tcp.AcceptSocket();
+					s = this.tcp.AcceptSocket();
 
 					/// Banner
 					string banner = "mIkro IRC Bot Control Protocol v1.0\r\n";
@@ -91,6 +92,7 @@ namespace mIkro_IRC_Bot___Service
 				}
 				catch(Exception)
 				{
+					if(s!=null) s.Close();
 				}
 			}
 		}
@@ -195,6 +197,7 @@ namespace mIkro_IRC_Bot___Service
 				}
 				else if(commandName.ToUpper() == "LOAD")
 				{
+					if(bi!=null) return "NOACT\r\n";
 					try
 					{
 						csBots.loadBotByDirName(botName);

@@ -22,7 +22,7 @@ namespace mIkro_IRC_Bot___Service
 		public csLoader(EventLog _myLog)
 		{
 			myLog = _myLog;
-			botsInfo = new ArrayList();
+			botsInfo = ArrayList.Synchronized(new ArrayList());
 			identServer = null;
 
 			/// <inic thread>
@@ -195,7 +195,7 @@ namespace mIkro_IRC_Bot___Service
 				try
 				{
 					Thread.Sleep(2000);
-					foreach(BotInfo myBi in botsInfo)
+					foreach(BotInfo myBi in botsInfo.ToArray())
 					{
 						if((!myBi.isConnected)&&(myBi.needConnect))
 						{
@@ -285,7 +285,7 @@ namespace mIkro_IRC_Bot___Service
 		/// <getbotbyname>
 		public BotInfo getBotFromName(string name)
 		{
-			foreach(BotInfo bi in botsInfo)
+			foreach(BotInfo bi in botsInfo.ToArray())
 			{
 				if(bi.name.ToUpper().Equals(name.ToUpper())) return bi;
 			}
@@ -318,7 +318,7 @@ namespace mIkro_IRC_Bot___Service
 		public void closeAllConn()
 		{
 			tConnLoop.Abort();
-			foreach(BotInfo bi in botsInfo)
+			foreach(BotInfo bi in botsInfo.ToArray())
 			{
 				bi.isConnected = false;
 				bi.needConnect = false;

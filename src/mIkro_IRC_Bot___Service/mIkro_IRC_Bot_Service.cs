@@ -116,7 +116,7 @@ namespace mIkro_IRC_Bot___Service
 				/// wait 10 seconds till net goes up
 				Thread.Sleep(10000);
 			
-				csl.autoLoad();
+				if(restart) csl.autoLoad();
 			
 			}
 			catch (Exception e1)
